@@ -1,0 +1,7 @@
+using System.Windows;
+
+namespace Synevo.Desktop;
+
+public partial class App : Application
+{
+}
