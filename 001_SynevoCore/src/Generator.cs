@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Linq;
-using System.Net;
 using System.Text;
 using System.Text.RegularExpressions;
 using Markdig;
@@ -299,7 +298,8 @@ public static class Generator
 
     // ------------------------------------------------------------- gyártás
 
-    static string Kodol(string? s) => WebUtility.HtmlEncode(s ?? "");
+    // Only the HTML special characters are encoded, accented letters stay readable.
+    static string Kodol(string? s) => (s ?? "").Replace("&", "&amp;").Replace("<", "&lt;").Replace(">", "&gt;").Replace("\"", "&quot;");
 
     /// <summary>Cikklista: kiskép, cím, dátum és betekintő.</summary>
     static string Lista(IEnumerable<Cikk> cikkek) => "<ul class=\"cikklista\">\n" + string.Concat(cikkek.Select(c =>
