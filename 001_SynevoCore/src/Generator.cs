@@ -213,6 +213,93 @@ public static class Generator
         return hibak;
     }
 
+    // ------------------------------------------------------------- szerkesztés
+
+    public static string? CikkinfoMent(Cikk cikk)
+    {
+        if (string.IsNullOrWhiteSpace(cikk.Cim)) return "a cím nem lehet üres.";
+        try { File.WriteAllText(Path.Combine(cikk.Mappa, "cikkinfo.yml"), YamlIro.Serialize(cikk)); }
+        catch (Exception e) when (e is IOException or UnauthorizedAccessException) { return e.Message; }
+        return null;
+    }
+
+    public static void CikkinfoLetrehoz(string mappa)
+    {
+        var md = Directory.GetFiles(mappa, "*.md").Order(StringComparer.Ordinal).FirstOrDefault();
+        CikkinfoMent(new Cikk
+        {
+            Mappa = mappa,
+            Cim = (md is null ? null : ElsoCim(md)) ?? Path.GetFileName(mappa),
+            Datum = md is null ? null : File.GetLastWriteTime(md).Date,
+        });
+    }
+
+    public static (string?, string?) UjCikk(string forras, string cim)
+    {
+        var (mappa, hiba) = UjMappa(forras, cim);
+        if (mappa is null) return (null, hiba);
+        var md = Path.Combine(mappa, Path.GetFileName(mappa) + ".md");
+        File.WriteAllText(md, $"# {cim.Trim()}\n\n");
+        CikkinfoMent(new Cikk { Mappa = mappa, Cim = cim.Trim(), Datum = DateTime.Today });
+        return (md, null);
+    }
+
+    public static (string?, List<Hiba>) Importal(string forras, string fajl)
+    {
+        var (mappa, hiba) = UjMappa(forras, ElsoCim(fajl) ?? Path.GetFileNameWithoutExtension(fajl));
+        if (mappa is null) return (null, [new Hiba(Path.GetFileName(fajl), hiba!)]);
+        var md = Path.Combine(mappa, Path.GetFileName(mappa) + ".md");
+        File.Copy(fajl, md);
+        var hibak = KepekBehozasa(Path.GetDirectoryName(Path.GetFullPath(fajl))!, md, mappa)
+            .Select(k => new Hiba(Path.GetFileName(mappa), $"Nem található kép: {k}")).ToList();
+        File.SetLastWriteTime(md, File.GetLastWriteTime(fajl));
+        CikkinfoLetrehoz(mappa);
+        return (md, hibak);
+    }
+
+    public static List<string> KepekBehozasa(string mappa, string mdFajl, string celMappa)
+    {
+        var szoveg = File.ReadAllText(mdFajl);
+        var uj = new StringBuilder(szoveg);
+        List<string> nincs = [];
+        // From the end backwards, so a changed link does not move the ones before it.
+        foreach (var (kep, url) in HelyiKepek(Markdown.Parse(szoveg, Csovezetek)).Reverse())
+        {
+            var ut = Path.GetFullPath(Path.Combine(mappa, url));
+            if (!File.Exists(ut)) nincs.Insert(0, url);
+            else if (!Bent(celMappa, ut))
+            {
+                File.Copy(ut, Path.Combine(celMappa, Path.GetFileName(ut)), true);
+                uj.Remove(kep.UrlSpan.Start, kep.UrlSpan.Length).Insert(kep.UrlSpan.Start, Uri.EscapeDataString(Path.GetFileName(ut)));
+            }
+        }
+        if (uj.ToString() != szoveg) File.WriteAllText(mdFajl, uj.ToString());
+        return nincs;
+    }
+
+    public static (int, List<Hiba>) Atnevez(string forras, bool kategoria, string regi, string uj)
+    {
+        var slug = Slug(regi);
+        // Null when no name matches; otherwise the names renamed, uj once.
+        List<string>? Csere(List<string> nevek) => nevek.Any(n => Slug(n) == slug)
+            ? nevek.Select(n => Slug(n) == slug ? uj : n).DistinctBy(Slug).ToList() : null;
+        List<Hiba> hibak = [];
+        var db = 0;
+        foreach (var mappa in Directory.GetDirectories(Path.Combine(Path.GetFullPath(forras), "cikkek")).Order(StringComparer.Ordinal))
+        {
+            var (cikk, olvashato) = CikkinfoOlvas(mappa, hibak);
+            var nevek = olvashato ? Csere(kategoria ? cikk.Kategoriak : cikk.Cimkek) : null;
+            if (nevek is null) continue;
+            if (kategoria) cikk.Kategoriak = nevek; else cikk.Cimkek = nevek;
+            var hiba = CikkinfoMent(cikk);
+            if (hiba is null) db++; else hibak.Add(new Hiba(cikk.Slug, hiba));
+        }
+        var menuFajl = Path.Combine(forras, "kategoriak.yml");
+        var menu = kategoria ? YamlOlvas<List<string>>(menuFajl, null, hibak) : null;
+        if (menu is not null && Csere(menu) is { } ujMenu) File.WriteAllText(menuFajl, YamlIro.Serialize(ujMenu));
+        return (db, hibak);
+    }
+
     // ------------------------------------------------------------- olvasás
 
     static T? YamlOlvas<T>(string fajl, string? cikk, List<Hiba> hibak) where T : class
@@ -275,6 +362,24 @@ public static class Generator
         var vag = s.Length <= 200 ? -1 : s.LastIndexOf(' ', 200);
         cikk.Betekinto = s.Length <= 200 ? s : s[..(vag > 0 ? vag : 200)].TrimEnd() + "…";
         cikk.InfoIdo = cikk.Datum ?? File.GetLastWriteTime(cikk.MdFajl);
+    }
+
+    /// <summary>A .md fájl első egyes szintű fejlécének szövege, vagy null.</summary>
+    static string? ElsoCim(string md)
+    {
+        var h1 = Markdown.Parse(File.ReadAllText(md), Csovezetek).Descendants<HeadingBlock>().FirstOrDefault(h => h.Level == 1);
+        return h1 is null || SimaSzoveg(h1).Trim() is not { Length: > 0 } cim ? null : cim;
+    }
+
+    /// <summary>Új cikk mappája a címből: null és az ok, ha a slug üres vagy a mappa már létezik.</summary>
+    static (string?, string?) UjMappa(string forras, string cim)
+    {
+        var slug = Slug(cim);
+        if (slug == "") return (null, "a címben nincs betű vagy szám, nem lesz belőle webcím.");
+        var mappa = Path.Combine(Path.GetFullPath(forras), "cikkek", slug);
+        if (Directory.Exists(mappa)) return (null, $"már van {slug} nevű cikk.");
+        Directory.CreateDirectory(mappa);
+        return (mappa, null);
     }
 
     /// <summary>A dokumentum helyi képei a %-kódolásukat feloldó címükkel.</summary>

@@ -10,7 +10,7 @@ using MessageBox = System.Windows.MessageBox;
 
 namespace Synevo.Desktop;
 
-public class App : System.Windows.Application
+public partial class App : Application
 {
     protected override void OnStartup(StartupEventArgs e)
     {

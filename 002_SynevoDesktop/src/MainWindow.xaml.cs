@@ -465,7 +465,7 @@ public partial class MainWindow : Window
 				db++;
 				// Only the last successfully imported file is selected after the reload; failures
 				// do not stop the remaining files.
-				utolso = Path.GetFileName(md);
+				utolso = Path.GetFileName(Path.GetDirectoryName(md));
 				Ir("Behozva: " + f + " → " + md);
 			}
 		}

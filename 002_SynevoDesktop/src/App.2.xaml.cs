@@ -1,7 +1,0 @@
-using System.Windows;
-
-namespace Synevo.Desktop;
-
-public partial class App : Application
-{
-}
