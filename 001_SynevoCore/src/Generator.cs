@@ -66,7 +66,7 @@ public static class Generator
         WebhelyOlvas(forras, hibak);
         var sablonok = CikkSablonok(forras);
         List<Cikk> cikkek = [];
-        foreach (var mappa in Directory.GetDirectories(Path.Combine(Path.GetFullPath(forras), "cikkek")).Order(StringComparer.Ordinal))
+        foreach (var mappa in CikkMappak(forras))
         {
             var (cikk, olvashato) = CikkinfoOlvas(mappa, hibak);
             if (olvashato && string.IsNullOrWhiteSpace(cikk.Cim))
@@ -225,7 +225,7 @@ public static class Generator
 
     public static void CikkinfoLetrehoz(string mappa)
     {
-        var md = Directory.GetFiles(mappa, "*.md").Order(StringComparer.Ordinal).FirstOrDefault();
+        var md = ElsoMd(mappa);
         CikkinfoMent(new Cikk
         {
             Mappa = mappa,
@@ -285,7 +285,7 @@ public static class Generator
             ? nevek.Select(n => Slug(n) == slug ? uj : n).DistinctBy(Slug).ToList() : null;
         List<Hiba> hibak = [];
         var db = 0;
-        foreach (var mappa in Directory.GetDirectories(Path.Combine(Path.GetFullPath(forras), "cikkek")).Order(StringComparer.Ordinal))
+        foreach (var mappa in CikkMappak(forras))
         {
             var (cikk, olvashato) = CikkinfoOlvas(mappa, hibak);
             var nevek = olvashato ? Csere(kategoria ? cikk.Kategoriak : cikk.Cimkek) : null;
@@ -313,6 +313,12 @@ public static class Generator
         }
     }
 
+    static IEnumerable<string> CikkMappak(string forras)
+        => Directory.GetDirectories(Path.Combine(Path.GetFullPath(forras), "cikkek")).Order(StringComparer.Ordinal);
+
+    /// <summary>A cikk .md fájlja: név szerint az első, vagy null.</summary>
+    static string? ElsoMd(string mappa) => Directory.GetFiles(mappa, "*.md").Order(StringComparer.Ordinal).FirstOrDefault();
+
     static Webhely WebhelyOlvas(string forras, List<Hiba> hibak)
         => YamlOlvas<Webhely>(Path.Combine(forras, "webhely.yml"), null, hibak) ?? new Webhely();
 
@@ -334,7 +340,7 @@ public static class Generator
 
     static void MarkdownOlvas(Cikk cikk, List<Hiba> hibak)
     {
-        cikk.MdFajl = Directory.GetFiles(cikk.Mappa, "*.md").Order(StringComparer.Ordinal).FirstOrDefault() ?? "";
+        cikk.MdFajl = ElsoMd(cikk.Mappa) ?? "";
         if (cikk.MdFajl == "")
         {
             hibak.Add(new Hiba(cikk.Slug, "Nincs .md fájl a mappában."));
