@@ -382,15 +382,14 @@ public partial class MainWindow : Window
 		cikk.Cimkek = AdCimkek.Text.Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries).DistinctBy(Generator.Slug).ToList();
 		cikk.Leiras = AdLeiras.Text;
 		var hiba = Generator.CikkinfoMent(cikk);
-		// The dirty flag is cleared even when saving fails, so the same error is not asked about
-		// again; the form still shows the rejected values until reselected.
-		piszkos = false;
+		// The dirty flag stays set when saving fails, so the form keeps the rejected values.
 		if (hiba is not null)
 		{
 			Allapot.Text = "Nem mentettem: " + hiba;
 			Ir("HIBA: " + cikk.Slug + ": " + hiba);
 			return false;
 		}
+		piszkos = false;
 		Ir("Mentve: " + cikk.Slug);
 		Allapot.Text = "Mentve: " + szerkesztett.Cim;
 		return true;
@@ -403,7 +402,11 @@ public partial class MainWindow : Window
 		await Frissit(slug);
 	}
 
-	private void AdatlapElvetes(object sender, RoutedEventArgs e) => AdatlapBetolt(szerkesztett);
+	private async void AdatlapElvetes(object sender, RoutedEventArgs e)
+	{
+		AdatlapBetolt(szerkesztett);
+		await Frissit();   // sikertelen mentés után a cikk adatai a lemezről töltődnek újra
+	}
 
 	/// <summary>Mentetlen módosítás esetén kérdez. Visszatérés: folytatható-e a művelet (nem mondott Mégsem-et).
 	/// Bezárásnál (<paramref name="megszakithato"/> = true) a Mégsem megszakítja a bezárást.</summary>
@@ -413,7 +416,8 @@ public partial class MainWindow : Window
 		var valasz = MessageBox.Show(this, $"A(z) „{szerkesztett.Cim}” cikk adatai nincsenek elmentve. Elmented?",
 			"MD2HTML generátor", megszakithato ? MessageBoxButton.YesNoCancel : MessageBoxButton.YesNo, MessageBoxImage.Question);
 		if (valasz == MessageBoxResult.Cancel) { return false; }
-		if (valasz == MessageBoxResult.Yes) { AdatlapMent(); }
+		// a sikertelen mentés a bezárást (és az átnevezést) megszakítja
+		if (valasz == MessageBoxResult.Yes && !AdatlapMent() && megszakithato) { return false; }
 		piszkos = false;
 		// Queued rather than awaited: the caller is inside a selection change, and the reload has
 		// to run after piszkos is cleared and the new selection is in place.
