@@ -408,7 +408,7 @@ public partial class MainWindow : Window
 		await Frissit();   // sikertelen mentés után a cikk adatai a lemezről töltődnek újra
 	}
 
-	/// <summary>Mentetlen módosítás esetén kérdez. Visszatérés: folytatható-e a művelet (nem mondott Mégsem-et).
+	/// <summary>Mentetlen módosítás esetén kérdez. Visszatérés: folytatható-e a művelet (nem mondott Mégsem-et, és a kért mentés nem hiúsult meg).
 	/// Bezárásnál (<paramref name="megszakithato"/> = true) a Mégsem megszakítja a bezárást.</summary>
 	private bool MentetlenRendezve(bool megszakithato)
 	{
