@@ -1,12 +1,10 @@
 using System;
-using System.CodeDom.Compiler;
 using System.Collections.Generic;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
 using System.Windows.Threading;
 using Synevo.Core;
-using MessageBox = System.Windows.MessageBox;
 
 namespace Synevo.Desktop;
 
@@ -16,7 +14,7 @@ public partial class App : Application
     {
         DispatcherUnhandledException += (_, a) =>
         {
-            (System.Windows.Application.Current.MainWindow as MainWindow)?.Ir("VÁRATLAN HIBA: " + a.Exception);
+            (Current.MainWindow as MainWindow)?.Ir("VÁRATLAN HIBA: " + a.Exception);
             MessageBox.Show("Váratlan hiba történt. A Napló gombbal megnyitható fájlt küldd el.\n\n" +
                 a.Exception.Message, "MD2HTML generátor");
             a.Handled = true;
@@ -49,11 +47,9 @@ public partial class App : Application
         ora.Start();
     }
     [STAThread]
-    [GeneratedCode("PresentationBuildTasks", "10.0.14.0"), System.Diagnostics.DebuggerNonUserCode]
     public static void Main()
     {
-        var app = new App();
-        app.Run();
+        new App().Run();
     }
 }
 
