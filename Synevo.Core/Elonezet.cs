@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Net;
 using System.Text;
 using System.Threading;
@@ -17,7 +18,7 @@ public sealed class Elonezet : IDisposable
     readonly HttpListener http = new();
     readonly Lock zar = new();
     readonly Action<string> naplo;
-    readonly System.IO.FileSystemWatcher figyelo;
+    readonly FileSystemWatcher figyelo;
     readonly Timer idozito;
     int verzio;
 
@@ -33,7 +34,7 @@ public sealed class Elonezet : IDisposable
         this.forras = forras;
         // The trailing separator is trimmed so the prefix check in Valaszol can append exactly one
         // separator and the root itself compares equal.
-        this.kimenet = System.IO.Path.GetFullPath(kimenet).TrimEnd('\\', '/');
+        this.kimenet = Path.GetFullPath(kimenet).TrimEnd('\\', '/');
         this.naplo = naplo;
         Cim = $"http://localhost:{port}/";
 
@@ -47,12 +48,12 @@ public sealed class Elonezet : IDisposable
         // The timer only fires when a watcher event arms it; every new event pushes it 300 ms
         // later, so a burst of saves ends in one rebuild.
         idozito = new Timer(_ => Gyart());
-        figyelo = new System.IO.FileSystemWatcher(forras) { IncludeSubdirectories = true };
-        void valtozott(object _, System.IO.FileSystemEventArgs _2) => idozito.Change(300, Timeout.Infinite);
+        figyelo = new FileSystemWatcher(forras) { IncludeSubdirectories = true };
+        void valtozott(object _, FileSystemEventArgs _2) => idozito.Change(300, Timeout.Infinite);
         figyelo.Changed += valtozott;
         figyelo.Created += valtozott;
         figyelo.Deleted += valtozott;
-        figyelo.Renamed += (s, e) => valtozott(s, e);
+        figyelo.Renamed += valtozott;
         // A watcher error may mean lost events, so it schedules a rebuild just like a change does.
         figyelo.Error += (_, _) => idozito.Change(300, Timeout.Infinite);
         figyelo.EnableRaisingEvents = true;
@@ -116,34 +117,34 @@ public sealed class Elonezet : IDisposable
         }
         // The path is resolved to its full form first so that "../" segments are collapsed before
         // the prefix check below.
-        var ut = System.IO.Path.GetFullPath(System.IO.Path.Combine(kimenet, pont.TrimStart('/')));
+        var ut = Path.GetFullPath(Path.Combine(kimenet, pont.TrimStart('/')));
         // csak a kimeneten belül: a „../” miatt semmi máshoz nem nyúlunk
-        if (!ut.StartsWith(kimenet.TrimEnd('\\', '/') + System.IO.Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase)
+        if (!ut.StartsWith(kimenet.TrimEnd('\\', '/') + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase)
             && ut != kimenet)
         {
             Kuld(k.Response, 403, "text/plain", "tiltott"u8.ToArray());
             return;
         }
         // A directory request is served as its index.html.
-        if (System.IO.Directory.Exists(ut)) ut = System.IO.Path.Combine(ut, "index.html");
+        if (Directory.Exists(ut)) ut = Path.Combine(ut, "index.html");
         var statusz = 200;
         // A missing page falls back to the site's own 404.html with status 404; only if that is
         // missing too does a plain text answer go out.
-        if (!System.IO.File.Exists(ut)) { ut = System.IO.Path.Combine(kimenet, "404.html"); statusz = 404; }
-        if (!System.IO.File.Exists(ut)) { Kuld(k.Response, 404, "text/plain", "nincs ilyen oldal"u8.ToArray()); return; }
+        if (!File.Exists(ut)) { ut = Path.Combine(kimenet, "404.html"); statusz = 404; }
+        if (!File.Exists(ut)) { Kuld(k.Response, 404, "text/plain", "nincs ilyen oldal"u8.ToArray()); return; }
 
-        var tipus = Tipusok.GetValueOrDefault(System.IO.Path.GetExtension(ut), "application/octet-stream");
+        var tipus = Tipusok.GetValueOrDefault(Path.GetExtension(ut), "application/octet-stream");
         byte[] tartalom;
         if (tipus.StartsWith("text/html"))
         {
             // Only the first match matters little here: Replace puts the script before every
             // "</body>" in the file.
-            var szoveg = System.IO.File.ReadAllText(ut)
+            var szoveg = File.ReadAllText(ut)
                 .Replace("</body>", Frissito + "</body>");
             tartalom = Encoding.UTF8.GetBytes(szoveg);
         }
         else
-            tartalom = System.IO.File.ReadAllBytes(ut);
+            tartalom = File.ReadAllBytes(ut);
         Kuld(k.Response, statusz, tipus, tartalom);
     }
 
